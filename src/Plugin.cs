@@ -47,13 +47,25 @@ namespace TesoroMod
                 "Storage slots of the treasure chest: columns (1-6)");
             filasCofre = Config.Bind("Treasure", "ChestRows", 2,
                 "Storage slots of the treasure chest: rows (1-5)");
+            tiendaEscena = Config.Bind("Shop", "Scene", "island 18 M (HappyBay)",
+                "Scene where the message in a bottle is sold");
+            tiendaRaiz = Config.Bind("Shop", "Root", "island 18 M (HappyBay)",
+                "Root object of that scene that the bottle stand hangs from");
+            tiendaX = Config.Bind("Shop", "X", 0f, "Position of the bottle stand relative to the root: X");
+            tiendaY = Config.Bind("Shop", "Y", 2f, "Position of the bottle stand relative to the root: Y");
+            tiendaZ = Config.Bind("Shop", "Z", 0f, "Position of the bottle stand relative to the root: Z");
+            tiendaGiro = Config.Bind("Shop", "Yaw", 0f, "Turn of the bottle stand around the vertical (degrees)");
+            tiendaInclinacion = Config.Bind("Shop", "Tilt", 0f, "Tilt of the bottle stand (degrees)");
+            teclaLocalizar = Config.Bind("Treasure", "LocateKey", KeyCode.None,
+                "Key that marks the point you look at as a hiding place (None: off)");
+            StartCoroutine(PonerEnTienda());
             CargarPaquete();
             gameObject.AddComponent<Naufragio>().Configurar(Config, Logger);
             sonidoRotura = CargarWav(Path.Combine(Path.GetDirectoryName(Info.Location), "botella_rota.wav"));
-            Harmony.CreateAndPatchAll(typeof(ParcheDirectorio), ID);
-            Harmony.CreateAndPatchAll(typeof(ParcheHuecosCofre), ID + ".huecos");
-            Harmony.CreateAndPatchAll(typeof(ParcheLupaHueco), ID + ".lupa");
-            Harmony.CreateAndPatchAll(typeof(ParcheLupaGuardar), ID + ".lupa2");
+            new Harmony(ID).CreateClassProcessor(typeof(ParcheDirectorio)).Patch();
+            new Harmony(ID + ".huecos").CreateClassProcessor(typeof(ParcheHuecosCofre)).Patch();
+            new Harmony(ID + ".lupa").CreateClassProcessor(typeof(ParcheLupaHueco)).Patch();
+            new Harmony(ID + ".lupa2").CreateClassProcessor(typeof(ParcheLupaGuardar)).Patch();
 
             // If the directory has already started before this Awake, the Start prefix will not
             // fire for it. So the prefabs are inserted here, and PopulateShipItems is invoked
