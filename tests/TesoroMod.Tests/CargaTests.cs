@@ -18,6 +18,7 @@ namespace TesoroMod.Tests
             Assert.IsType<BotellaItem>(d[24701].GetComponent<ShipItem>());
             Assert.Equal(0.12f, d[24701].GetComponent<ShipItem>().floaterHeight);
             Assert.Equal(0.35f, d[24701].GetComponent<ShipItem>().mass);
+            Assert.Equal(0.5f, d[24701].GetComponent<ShipItem>().holdDistance);
             Assert.IsType<CofreItem>(d[24702].GetComponent<ShipItem>());
             Assert.Same(d[33], HarmonyLib.Traverse.Create(d[24702].GetComponent<CofreItem>()).Field("containedPrefab").GetValue());
             Assert.IsType<CofreGrandeItem>(d[24712].GetComponent<ShipItem>());

@@ -20,6 +20,8 @@ namespace TesoroMod.Tests
             Console.SetOut(Consola);
             global::Mundo.Crear();
             Chainloader.CargarCarpeta(AppContext.BaseDirectory);
+            // Sin naufragios por azar: las pruebas que los quieren los piden.
+            Jugador.Ajustar("Shipwreck", "Chance", 0f);
         }
 
         public string Registro { get { return Consola.ToString(); } }
@@ -63,6 +65,45 @@ namespace TesoroMod.Tests
         public static T[] Vivos<T>() where T : Component
         {
             return Resources.FindObjectsOfTypeAll<T>().Where(c => c.gameObject.activeInHierarchy && c.gameObject.scene.isLoaded).ToArray();
+        }
+
+        /// <summary>Como la orden buy del arranque: vendido (OnBuy) y a la mano.</summary>
+        public static void Comprar(ShipItem s)
+        {
+            s.sold = true;
+            s.OnBuy();
+            s.UpdateLookText();
+            Mano.PickUpItem(s);
+            Motor.Fotograma();
+        }
+
+        public static void Ajustar<T>(string seccion, string clave, T valor)
+        {
+            Plugin.Instancia.Config.Bind(seccion, clave, valor, "").Value = valor;
+        }
+
+        /// <summary>Quita del mundo todo lo vendido (mapas, restos, tesoros) y vacia la mano.</summary>
+        public static void Limpiar()
+        {
+            if (CrateInventoryUI.instance.currentCrate != null) { CrateInventoryUI.instance.Cerrar(); }
+            Mano.DropItem();
+            foreach (ShipItem s in Resources.FindObjectsOfTypeAll<ShipItem>().Where(x => x.sold && x.gameObject.scene.isLoaded))
+            {
+                UnityEngine.Object.Destroy(s.gameObject);
+            }
+            Motor.Fotograma();
+        }
+
+        /// <summary>Mar abierto, lejos de las islas, mirando al este.</summary>
+        public static void AlMar()
+        {
+            Ir(new Vector3(0f, 1.7f, 0f));
+            Mirar(new Vector3(100f, 1.7f, 0f));
+        }
+
+        public static int Veces(this MundoCargado m, string texto)
+        {
+            return m.Registro.Split('\n').Count(l => l.Contains(texto));
         }
     }
 }
