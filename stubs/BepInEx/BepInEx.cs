@@ -102,14 +102,14 @@ namespace BepInEx.Logging
 {
     public class ManualLogSource
     {
-        public ManualLogSource(string sourceName) { SourceName = sourceName; }
-        public string SourceName { get; private set; }
+        readonly string nombre;
+        public ManualLogSource(string sourceName) { nombre = sourceName; }
 
         public void LogInfo(object data) { Escribir("Info   ", data); }
         public void LogWarning(object data) { Escribir("Warning", data); }
         public void LogError(object data) { Escribir("Error  ", data); }
 
-        void Escribir(string nivel, object data) { Console.WriteLine("[" + nivel + ": " + SourceName + "] " + data); }
+        void Escribir(string nivel, object data) { Console.WriteLine("[" + nivel + ": " + nombre + "] " + data); }
     }
 }
 

@@ -79,7 +79,8 @@ static class Partida
                 Mundo.Puntero.botonAlt = true;
                 Fotogramas((n.Length == 1 ? n[0] : 1) * Time.deltaTime);
                 Mundo.Puntero.botonAlt = false;
-                Console.WriteLine("alt button held; in your hand: " + Nombre(Mundo.Puntero.EnMano));
+                Fotogramas(0.1f);
+                Console.WriteLine("alt button held and let go; in your hand: " + Nombre(Mundo.Puntero.EnMano));
                 return true;
             case "key" when p.Length == 2:
                 if (!Enum.TryParse(p[1], true, out KeyCode tecla) || int.TryParse(p[1], out _)) { return false; }

@@ -43,7 +43,6 @@ namespace UnityEngine.SceneManagement
     {
         public static Scene GetSceneByName(string name) { return new Scene(Escena.todas.FirstOrDefault(x => x.nombre == name)); }
         public static Scene CreateScene(string sceneName) { return new Scene(new Escena(sceneName)); }
-        public static Scene GetActiveScene() { return new Scene(Escena.Activa()); }
 
         public static bool SetActiveScene(Scene scene)
         {

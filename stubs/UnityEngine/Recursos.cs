@@ -40,7 +40,7 @@ namespace UnityEngine
             return new Mesh { name = name, vs = vs, uvs = uvs, tris = tris, bounds = bounds };
         }
 
-        /// <summary>Un cubo de lado 1 centrado en el origen, leible.</summary>
+        /// <summary>Un cubo centrado en el origen, leible.</summary>
         public static Mesh Cubo(float lado)
         {
             Mesh m = new Mesh { name = "cubo" };
@@ -73,7 +73,7 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, float> numeros = new Dictionary<string, float>();
-        public Shader shader { get; private set; }
+        Shader shader;
         public Color color { get; set; }
         public Texture mainTexture { get; set; }
         public int renderQueue { get; set; }
