@@ -18,6 +18,8 @@ namespace TesoroMod.Tests
         public MundoCargado()
         {
             Console.SetOut(Consola);
+            // Los ajustes parten de sus valores por defecto en cada corrida.
+            File.Delete(Path.Combine("BepInEx", "config", Plugin.ID + ".cfg"));
             global::Mundo.Crear();
             Chainloader.CargarCarpeta(AppContext.BaseDirectory);
             // Sin naufragios por azar: las pruebas que los quieren los piden.
