@@ -108,8 +108,6 @@ public class CrateInventoryUI : MonoBehaviour
         return s;
     }
 
-    public int Huecos { get { return botones.Count; } }
-
     void Update()
     {
         foreach (CrateInventoryButton b in botones) { b.UpdateItemPos(); }

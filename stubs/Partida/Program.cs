@@ -96,7 +96,7 @@ static class Partida
                 Vector2 d = CrateInventoryUI.instance.GetCrateDimensions();
                 Console.WriteLine("open: " + caja.name + ", " + d.x + " x " + d.y + " slots");
                 int hueco = 0;
-                foreach (ShipItem s in caja.GetComponent<CrateInventory>().Contenido.Take((int)(d.x * d.y)))
+                foreach (ShipItem s in (caja.GetComponent<CrateInventory>()?.Contenido ?? new List<ShipItem>()).Take((int)(d.x * d.y)))
                 {
                     Console.WriteLine("  slot " + hueco++ + ": " + s.name + ", scale " + s.transform.localScale);
                 }
