@@ -114,7 +114,9 @@ static class Partida
                 Console.WriteLine("you took " + sacado.name);
                 return true;
             case "items" when n.Length <= 1:
-                foreach (ShipItem s in Cerca<ShipItem>(n.Length == 1 ? n[0] : 30f))
+                float radio = n.Length == 1 ? n[0] : 30f;
+                if (!Cerca<ShipItem>(radio).Any()) { Console.WriteLine("no items within " + radio.ToString(CultureInfo.InvariantCulture) + " m"); }
+                foreach (ShipItem s in Cerca<ShipItem>(radio))
                 {
                     SaveablePrefab sp = s.GetComponent<SaveablePrefab>();
                     CrateInventory ci = s.GetComponent<CrateInventory>();
