@@ -19,7 +19,8 @@ namespace TesoroMod.Tests
         {
             Console.SetOut(Consola);
             // Los ajustes parten de sus valores por defecto en cada corrida.
-            File.Delete(Path.Combine("BepInEx", "config", Plugin.ID + ".cfg"));
+            string ajustes = Path.Combine("BepInEx", "config", Plugin.ID + ".cfg");
+            if (File.Exists(ajustes)) { File.Delete(ajustes); }
             global::Mundo.Crear();
             Chainloader.CargarCarpeta(AppContext.BaseDirectory);
             // Sin naufragios por azar: las pruebas que los quieren los piden.
