@@ -115,8 +115,9 @@ static class Partida
                 return true;
             case "items" when n.Length <= 1:
                 float radio = n.Length == 1 ? n[0] : 30f;
-                if (!Cerca<ShipItem>(radio).Any()) { Console.WriteLine("no items within " + radio.ToString(CultureInfo.InvariantCulture) + " m"); }
-                foreach (ShipItem s in Cerca<ShipItem>(radio))
+                ShipItem[] cerca = Cerca<ShipItem>(radio).ToArray();
+                if (cerca.Length == 0) { Console.WriteLine("no items within " + radio.ToString(CultureInfo.InvariantCulture) + " m"); }
+                foreach (ShipItem s in cerca)
                 {
                     SaveablePrefab sp = s.GetComponent<SaveablePrefab>();
                     CrateInventory ci = s.GetComponent<CrateInventory>();

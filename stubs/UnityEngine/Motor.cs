@@ -20,6 +20,7 @@ namespace UnityEngine
         static readonly List<Coroutine> rutinas = new List<Coroutine>();
         static readonly List<Object> porDestruir = new List<Object>();
         static readonly Dictionary<Type, Dictionary<string, MethodInfo>> mensajes = new Dictionary<Type, Dictionary<string, MethodInfo>>();
+        static readonly Dictionary<Type, int> ordenes = new Dictionary<Type, int>();
         static int paso;
 
         /// <summary>Un prefab: un GameObject fuera de toda escena (sin Awake, Start ni Update).</summary>
@@ -78,8 +79,12 @@ namespace UnityEngine
 
         static int Orden(Type t)
         {
-            DefaultExecutionOrder a = (DefaultExecutionOrder)Attribute.GetCustomAttribute(t, typeof(DefaultExecutionOrder), true);
-            return a != null ? a.order : 0;
+            if (!ordenes.TryGetValue(t, out int orden))
+            {
+                DefaultExecutionOrder a = (DefaultExecutionOrder)Attribute.GetCustomAttribute(t, typeof(DefaultExecutionOrder), true);
+                orden = ordenes[t] = a != null ? a.order : 0;
+            }
+            return orden;
         }
 
         internal static void Despertar(GameObject g)
