@@ -9,7 +9,7 @@ using UnityEngine;
 
 static class Partida
 {
-    const string Uso = "usage: wait S | goto X Y Z | look X Y Z | sail SPEED S | buy | drop | alt [N] | key NAME | open | close | take N | items [R] | view [R] | islands | sun day|night";
+    const string Uso = "usage: wait S | goto X Y Z | look X Y Z | sail SPEED S | buy | pick | drop | alt [N] | key NAME | open | close | take N | items [R] | view [R] | islands | sun day|night";
 
     static Transform Camara { get { return Camera.main.transform; } }
 
@@ -69,6 +69,13 @@ static class Partida
                 Mundo.Puntero.PickUpItem(venta);
                 Motor.Fotograma();
                 Console.WriteLine("you bought " + venta.name + " for " + venta.value);
+                return true;
+            case "pick" when n.Length == 0:
+                ShipItem suelto = Cercano<ShipItem>(s => s.sold && s.held == null);
+                if (suelto == null) { Console.WriteLine("nothing to pick up within 3 m"); return true; }
+                Mundo.Puntero.PickUpItem(suelto);
+                Motor.Fotograma();
+                Console.WriteLine("you picked up " + suelto.name);
                 return true;
             case "drop" when n.Length == 0:
                 Mundo.Puntero.DropItem();
