@@ -5,7 +5,8 @@ namespace TesoroMod
     public class Destello : MonoBehaviour
     {
         /// <summary>
-        /// Shared by every glint and built once, by the first Start to run.
+        /// Built once, by the first Start to run: every glint shares the mesh and draws with its
+        /// own copy of the material, since each sets its own colour.
         /// </summary>
         static Material material;
         static Mesh malla;
@@ -27,7 +28,7 @@ namespace TesoroMod
             brillo = gameObject; // el GameObject del componente es el propio brillo
             brillo.AddComponent<MeshFilter>().sharedMesh = malla;
             var mr = brillo.AddComponent<MeshRenderer>();
-            mr.sharedMaterial = material;
+            mr.sharedMaterial = new Material(material);
             mr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             mr.receiveShadows = false;
             dibujo = mr;
@@ -91,8 +92,10 @@ namespace TesoroMod
 
             dibujo.enabled = true;
             brillo.transform.localScale = Vector3.one * escala;
-            material.color = color;
+            dibujo.sharedMaterial.color = color;
         }
+
+        void OnDestroy() { if (dibujo != null) Destroy(dibujo.sharedMaterial); }
 
         // Flash tipo pulso: un disco suave (gradiente radial: centro opaco, borde transparente)
         // con una raya en cruz horizontal+vertical.

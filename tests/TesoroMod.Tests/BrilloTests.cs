@@ -57,6 +57,24 @@ namespace TesoroMod.Tests
         }
 
         [Fact]
+        public void DosBotellasSueltasDestellanCadaUnaConSuColor()
+        {
+            Random.InitState(4);
+            BotellaItem a = BotellaAlMar();
+            Jugador.Mirar(new Vector3(0f, 1.7f, 100f));
+            Naufragio.Instancia.Forzar();
+            Jugador.Esperar(2f);
+            Renderer ra = Brillo(a), rb = Brillo(Jugador.Vivos<BotellaItem>().Single(b => b.sold && b != a));
+            int distintos = 0;
+            for (int i = 0; i < 50 * 20; i++)
+            {
+                Motor.Fotograma();
+                if (ra.enabled && rb.enabled && !ra.sharedMaterial.color.Equals(rb.sharedMaterial.color)) { distintos++; }
+            }
+            Assert.True(distintos > 0);
+        }
+
+        [Fact]
         public void ElBrilloSeApagaEnLaManoEnUnHuecoABordoYFueraDelMar()
         {
             BotellaItem b = BotellaAlMar();
