@@ -114,9 +114,9 @@ namespace TesoroMod
                     float r = Mathf.Sqrt(dx * dx + dy * dy);
                     float alfa = Mathf.Clamp01(1f - r * 2.2f); // disco suave
                     // cruz de rayos
-                    float croz = Mathf.Clamp01(1f - Mathf.Abs(dx) * 14f) * Mathf.Clamp01(1f - Mathf.Abs(dy))
+                    float cruz = Mathf.Clamp01(1f - Mathf.Abs(dx) * 14f) * Mathf.Clamp01(1f - Mathf.Abs(dy))
                                + Mathf.Clamp01(1f - Mathf.Abs(dy) * 14f) * Mathf.Clamp01(1f - Mathf.Abs(dx));
-                    float a = Mathf.Clamp01(alfa * alfa + croz * 0.8f + Mathf.Clamp01(1f - r) * 0.15f);
+                    float a = Mathf.Clamp01(alfa * alfa + cruz * 0.8f + Mathf.Clamp01(1f - r) * 0.15f);
                     tex.SetPixel(ix, iy, new Color(1f, 1f, 1f, a));
                 }
             }

@@ -490,7 +490,7 @@ namespace TesoroMod
             try
             {
                 var d = PrefabsDirectory.instance.directory;
-                var nombresDeMalla = CrateInventoryUI.instance != null ? CrateInventoryUI.instance.containerMeshes : null;
+                var mallas = CrateInventoryUI.instance != null ? CrateInventoryUI.instance.containerMeshes : null;
                 for (int i = 0; i < d.Length; i++)
                 {
                     var g = d[i];
@@ -499,15 +499,15 @@ namespace TesoroMod
                     if (mf == null || mf.sharedMesh == null) continue;
                     // When the UI list of container meshes exists, only crates whose mesh is in it
                     // are considered.
-                    if (nombresDeMalla != null && Array.IndexOf(nombresDeMalla, mf.sharedMesh) < 0) continue;
+                    if (mallas != null && Array.IndexOf(mallas, mf.sharedMesh) < 0) continue;
                     // acotada por el ancho, el largo y el alto del caparazón de su malla
-                    var quepa = Vector3.Scale(mf.sharedMesh.bounds.size, g.transform.localScale);
-                    float vol = quepa.x * quepa.y * quepa.z;
+                    var tamano = Vector3.Scale(mf.sharedMesh.bounds.size, g.transform.localScale);
+                    float vol = tamano.x * tamano.y * tamano.z;
                     // y sin piezas "small box" dentro
-                    bool hayLlave = false;
+                    bool hayCajitas = false;
                     foreach (var r in g.GetComponentsInChildren<Renderer>(true))
-                        if (r.gameObject != g && r.name.StartsWith("small box")) { hayLlave = true; break; }
-                    if (!hayLlave && vol < menor) { menor = vol; elegida = i; }
+                        if (r.gameObject != g && r.name.StartsWith("small box")) { hayCajitas = true; break; }
+                    if (!hayCajitas && vol < menor) { menor = vol; elegida = i; }
                 }
                 log.LogInfo("NAUFRAGIO: caja pequena elegida: " + elegida + " (" + (d[elegida] != null ? d[elegida].name : "?") + "), volumen " + menor.ToString("0.000"));
             }

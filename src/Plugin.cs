@@ -134,21 +134,21 @@ namespace TesoroMod
             AjustarColores(PrefabCofreGrande);
             if (PrefabCofreGrande.GetComponent<Renderer>() == null)
             {
-                Transform criada = PrefabCofreGrande.transform.Find("cuerpo");
-                MeshFilter se = criada != null ? criada.GetComponent<MeshFilter>() : null;
-                MeshRenderer cse = criada != null ? criada.GetComponent<MeshRenderer>() : null;
+                Transform cuerpo = PrefabCofreGrande.transform.Find("cuerpo");
+                MeshFilter mallaCuerpo = cuerpo != null ? cuerpo.GetComponent<MeshFilter>() : null;
+                MeshRenderer dibujoCuerpo = cuerpo != null ? cuerpo.GetComponent<MeshRenderer>() : null;
                 // The child's mesh is only moved onto the root when the child sits at identity:
                 // offset under 0.001 units, rotation under 0.01 degrees and scale 1. Otherwise the
                 // mesh would appear displaced.
-                bool locales = criada != null && criada.localPosition.sqrMagnitude < 0.000001f
-                    && Quaternion.Angle(criada.localRotation, Quaternion.identity) < 0.01f
-                    && (criada.localScale - Vector3.one).sqrMagnitude < 0.000001f;
-                if (se != null && cse != null && locales)
+                bool enOrigen = cuerpo != null && cuerpo.localPosition.sqrMagnitude < 0.000001f
+                    && Quaternion.Angle(cuerpo.localRotation, Quaternion.identity) < 0.01f
+                    && (cuerpo.localScale - Vector3.one).sqrMagnitude < 0.000001f;
+                if (mallaCuerpo != null && dibujoCuerpo != null && enOrigen)
                 {
-                    PrefabCofreGrande.AddComponent<MeshFilter>().sharedMesh = se.sharedMesh;
-                    PrefabCofreGrande.AddComponent<MeshRenderer>().sharedMaterials = cse.sharedMaterials;
+                    PrefabCofreGrande.AddComponent<MeshFilter>().sharedMesh = mallaCuerpo.sharedMesh;
+                    PrefabCofreGrande.AddComponent<MeshRenderer>().sharedMaterials = dibujoCuerpo.sharedMaterials;
                     // The child renderer is turned off so the mesh is not drawn twice.
-                    cse.enabled = false;
+                    dibujoCuerpo.enabled = false;
                 }
                 else { Logger.LogWarning("COFRE GRANDE: el cuerpo no esta en (0,0,0); uso un renderer vacio"); PrefabCofreGrande.AddComponent<MeshRenderer>(); }
             }
@@ -258,9 +258,9 @@ namespace TesoroMod
         static void CopiarFlotacion(PrefabsDirectory dir)
         {
             if (dir.directory.Length <= IndiceBotellaVacia || dir.directory[IndiceBotellaVacia] == null) { return; }
-            ShipItem mia = dir.directory[IndiceBotellaVacia].GetComponent<ShipItem>();
+            ShipItem vacia = dir.directory[IndiceBotellaVacia].GetComponent<ShipItem>();
             ShipItem nueva = PrefabBotella.GetComponent<ShipItem>();
-            if (mia == null || nueva == null) { return; }
+            if (vacia == null || nueva == null) { return; }
             System.Type tipo = typeof(ShipItem);
             // The walk goes up the hierarchy with DeclaredOnly, so each field is visited once at
             // the type that declares it. The walk stops before MonoBehaviour.
@@ -274,7 +274,7 @@ namespace TesoroMod
                     if (!(n.Contains("float") || n.Contains("buoy") || n.Contains("drag") || n.Contains("water") || n == "mass")) { continue; }
                     if (f.FieldType != typeof(float) && f.FieldType != typeof(bool) && f.FieldType != typeof(int)) { continue; }
                     object antes = f.GetValue(nueva);
-                    object despues = f.GetValue(mia);
+                    object despues = f.GetValue(vacia);
                     f.SetValue(nueva, despues);
                     UnityEngine.Debug.Log("PELLANIA Treasure Hunt: flotacion " + tipo.Name + "." + f.Name + " = " + despues + " (antes " + antes + ")");
                 }
@@ -429,12 +429,12 @@ namespace TesoroMod
             int sitio = Mapas.ElegirSitio();
             // previews personalizados (24720+i); si no hay sitio libre, el pergamino enrollado normal
             int modelo = sitio >= 0 ? 24720 + sitio : IndicePergamino;
-            GameObject elQueVale = (PrefabsDirectory.instance != null && modelo < PrefabsDirectory.instance.directory.Length)
+            GameObject prefabPergamino = (PrefabsDirectory.instance != null && modelo < PrefabsDirectory.instance.directory.Length)
                 ? PrefabsDirectory.instance.directory[modelo] : null;
             Logger.LogInfo("TESORO: la botella trae el mapa de " + (sitio >= 0 ? Escondites.Lista[sitio].Clave : "(ninguno libre)"));
             // This gives up before the bottle is touched, so with no usable scroll prefab the
             // bottle stays intact.
-            if (elQueVale == null) { Logger.LogWarning("TESORO: no encuentro el pergamino del juego"); yield break; }
+            if (prefabPergamino == null) { Logger.LogWarning("TESORO: no encuentro el pergamino del juego"); yield break; }
 
             // Position and rotation are captured now because the bottle is destroyed before the
             // scroll is spawned.
@@ -467,7 +467,7 @@ namespace TesoroMod
                 Destroy(botella.gameObject);
             }
 
-            GameObject pergamino = Instantiate(elQueVale, donde, giro);
+            GameObject pergamino = Instantiate(prefabPergamino, donde, giro);
             ShipItem si = pergamino.GetComponent<ShipItem>();
             if (si == null) { Destroy(pergamino); yield break; }
             si.sold = true;
