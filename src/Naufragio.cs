@@ -105,10 +105,9 @@ namespace TesoroMod
                 float dist = d.magnitude;
                 if (dist > distTesoro.Value) continue;
 
-                m.Item.health = 7777;                         // marcado como ya visto
-                var donde = punto;
+                m.Item.health = MapaTesoro.MarcaEncontrado; // marcado como ya visto
                 log.LogInfo("TESORO: llegas al escondite " + e.Clave + " (a " + dist.ToString("F0") + " m): aparece el tesoro");
-                StartCoroutine(CrearTesoro(donde + Vector3.up * 0.3f));
+                StartCoroutine(CrearTesoro(punto + Vector3.up * 0.3f));
             }
         }
 
@@ -221,7 +220,7 @@ namespace TesoroMod
         {
             ShipItem cg = null;
             // The big chest only gets its OnLoad; no inventory is filled.
-            yield return CrearObjeto(24712, p, x => cg = x);
+            yield return CrearObjeto(Plugin.IndiceCofreGrande, p, x => cg = x);
             if (cg == null) yield break;
             LlamarOnLoad(cg);
             log.LogInfo("COFRE GRANDE: creado");
@@ -232,7 +231,7 @@ namespace TesoroMod
         public IEnumerator CrearCofre(Vector3 p, int[] contenido)
         {
             ShipItem cofre = null;
-            yield return CrearObjeto(24702, p, x => cofre = x);
+            yield return CrearObjeto(Plugin.IndiceCofre, p, x => cofre = x);
             if (cofre == null) yield break;
             var inv = PrepararCaja(cofre);
             if (inv == null) { log.LogWarning("COFRE: sin inventario"); yield break; }
@@ -396,7 +395,7 @@ namespace TesoroMod
         private IEnumerator Crear(Vector3 p)
         {
             ShipItem botella = null;
-            yield return CrearObjeto(24701,
+            yield return CrearObjeto(Plugin.IndiceBotella,
                 p + Vector3.up * 0.5f, x => botella = x);
             if (botella != null) flotando.Add(botella);
 

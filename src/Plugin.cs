@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace TesoroMod
 {
-    [BepInPlugin("selvavel.treasurehunt", "Message in a Bottle", "1.0.0")]
+    [BepInPlugin(ID, "Message in a Bottle", "1.0.0")]
     public class Plugin : BaseUnityPlugin
     {
         public const string ID = "selvavel.treasurehunt";
@@ -111,7 +111,7 @@ namespace TesoroMod
             cofre.furniturePlaceHeight = 0f;
             cofre.mass = 15f;
             cofre.amount = 0f;
-            cofre.value = 1000;
+            cofre.value = PrecioCofre;
             cofre.name = "treasure chest";
             cofre.category = TransactionCategory.TOWN;
             cofre.inventoryScale = 0.4f;
@@ -166,14 +166,12 @@ namespace TesoroMod
             Logger.LogInfo("COFRE GRANDE: preparado");
         }
 
-        public static void AjustarColoresPublico(GameObject go) { AjustarColores(go); }
-
         /// <summary>
         /// This edits the shared materials in place. The vistos set stops a material used by
         /// several renderers from being converted twice. For example, linear 0.5 becomes about
         /// 0.735 in gamma space, while alpha is kept and inactive children are included.
         /// </summary>
-        static void AjustarColores(GameObject go)
+        public static void AjustarColores(GameObject go)
         {
             HashSet<Material> vistos = new HashSet<Material>();
             foreach (Renderer r in go.GetComponentsInChildren<Renderer>(true))
@@ -376,11 +374,10 @@ namespace TesoroMod
                 }
                 if (raizIsla == null) { raizIsla = hit.transform.root; }
                 Logger.LogInfo("LOCALIZAR: cadena de padres: " + cadena);
-                Transform raiz = raizIsla;
                 // The point is stored relative to the chosen root, so it does not depend on where
                 // that root is placed in the world.
-                Vector3 pt = raiz.InverseTransformPoint(hit.point);
-                Logger.LogInfo("LOCALIZAR: escena '" + raiz.gameObject.scene.name + "', raiz '" + raiz.name
+                Vector3 pt = raizIsla.InverseTransformPoint(hit.point);
+                Logger.LogInfo("LOCALIZAR: escena '" + raizIsla.gameObject.scene.name + "', raiz '" + raizIsla.name
                     + "', objeto '" + hit.transform.name + "', punto respecto a la raiz (" + pt.x.ToString("F3") + ", " + pt.y.ToString("F3") + ", " + pt.z.ToString("F3") + ")");
                 try
                 {
@@ -388,7 +385,7 @@ namespace TesoroMod
                     // Coordinates are written with invariant culture so the file always uses a dot
                     // as the decimal separator. The log line above uses the current culture.
                     // AppendAllText creates the file on first use.
-                    string linea = System.DateTime.Now.ToString("dd/MM HH:mm") + " | " + raiz.name
+                    string linea = System.DateTime.Now.ToString("dd/MM HH:mm") + " | " + raizIsla.name
                         + " | punto " + pt.x.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)
                         + "; " + pt.y.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)
                         + "; " + pt.z.ToString("F3", System.Globalization.CultureInfo.InvariantCulture)
@@ -428,7 +425,7 @@ namespace TesoroMod
             // el mapa de un sitio que NO este sacado ya
             int sitio = Mapas.ElegirSitio();
             // previews personalizados (24720+i); si no hay sitio libre, el pergamino enrollado normal
-            int modelo = sitio >= 0 ? 24720 + sitio : IndicePergamino;
+            int modelo = sitio >= 0 ? Mapas.Base + sitio : IndicePergamino;
             GameObject prefabPergamino = (PrefabsDirectory.instance != null && modelo < PrefabsDirectory.instance.directory.Length)
                 ? PrefabsDirectory.instance.directory[modelo] : null;
             Logger.LogInfo("TESORO: la botella trae el mapa de " + (sitio >= 0 ? Escondites.Lista[sitio].Clave : "(ninguno libre)"));

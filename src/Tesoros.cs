@@ -246,7 +246,7 @@ namespace TesoroMod
 
             Agrandar(prefab, tamano);
 
-            Plugin.AjustarColoresPublico(prefab);
+            Plugin.AjustarColores(prefab);
             return Preparar(prefab, indice, nombre, valor, peso);
         }
 
